@@ -197,6 +197,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
     //выводит лог
     private void logEx(string s)
     {
+        if (InvokeRequired) { Invoke(new Action<string>(logEx), s); return; }
         richTextBox_exceptions.Text = richTextBox_exceptions.Text + s + System.Environment.NewLine;
         richTextBox_exceptions.SelectionStart = richTextBox_exceptions.Text.Length - 1;
         richTextBox_exceptions.ScrollToCaret();
