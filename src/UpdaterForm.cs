@@ -273,7 +273,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
 
                 progressBar_internal.Value = progressBar_internal.Value + 1;
                
-                UpdateStartPath = UpdateStartPath + row["fPath"].ToString().Substring(0, row["fPath"].ToString().Length - 4) + @"\";
+                UpdateStartPath = UpdateStartPath + row["fPath"].ToString().Substring(0, row["fPath"].ToString().Length - 4) + Path.DirectorySeparatorChar;
 
                 int number_script = Convert.ToInt32(row["number_script"]);
 

@@ -1,0 +1,1 @@
+CREATE TABLE IF NOT EXISTS sys_upd (id INTEGER PRIMARY KEY, id_upd_script INTEGER);
