@@ -43,7 +43,7 @@ static class Program
             db.Open();
             var session = new Session(client.GetStream(), db);
             try { while (session.Handle()) { } }
-            catch (IOException) { }
+            catch (Exception ex) { Console.Error.WriteLine(ex.Message); } // ends this client's connection only
         }
     }
 }
@@ -199,26 +199,10 @@ class Session
     static object ReadValue(BinaryReader reader)
     {
         byte type = reader.ReadByte();
-        if (type == 0xE7) // NVARCHAR
-        {
-            reader.ReadUInt16(); // max length
-            reader.ReadBytes(5); // collation
-            ushort length = reader.ReadUInt16();
-            return length == 0xFFFF ? (object)DBNull.Value : Encoding.Unicode.GetString(reader.ReadBytes(length));
-        }
-        if (type == 0x26) // INTN
-        {
-            reader.ReadByte(); // max length
-            switch (reader.ReadByte())
-            {
-                case 0: return DBNull.Value;
-                case 1: return reader.ReadByte();
-                case 2: return reader.ReadInt16();
-                case 4: return reader.ReadInt32();
-                default: return reader.ReadInt64();
-            }
-        }
-        throw new NotSupportedException("Unsupported parameter type " + type);
+        if (type != 0xE7) throw new NotSupportedException("Unsupported parameter type " + type); // NVARCHAR only
+        reader.ReadUInt16(); // max length
+        reader.ReadBytes(5); // collation
+        return Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadUInt16()));
     }
 
     // Runs every statement of the text; result sets go back as COLMETADATA and ROWs, errors as ERROR.
