@@ -52,7 +52,7 @@ class Session
 {
     readonly Stream stream;
     readonly SqliteConnection db;
-    readonly MemoryStream reply = new MemoryStream();
+    readonly BinaryWriter w = new BinaryWriter(new MemoryStream()); // the reply being written
     bool inTransaction;
     long transactionId;
 
@@ -83,7 +83,7 @@ class Session
         var reader = new BinaryReader(new MemoryStream(message.ToArray()), Encoding.Unicode);
         switch (type)
         {
-            case 0x12: reply.WriteByte(0xFF); break; // PRELOGIN: no options, so no TLS
+            case 0x12: w.Write((byte)0xFF); break; // PRELOGIN: no options, so no TLS
             case 0x10: Login(); break;
             case 0x01: SkipAllHeaders(reader); Execute(Encoding.Unicode.GetString(reader.ReadBytes((int)message.Length)), null, 0xFD); break;
             case 0x0E: SkipAllHeaders(reader); TransactionRequest(reader.ReadUInt16()); break;
@@ -107,14 +107,12 @@ class Session
 
     void Login()
     {
-        reply.Write(new byte[] { 0xE3, 0x08, 0x00, 0x07, 0x05, 0x09, 0x04, 0xD0, 0x00, 0x34, 0x00 }); // collation
+        w.Write(new byte[] { 0xE3, 0x08, 0x00, 0x07, 0x05, 0x09, 0x04, 0xD0, 0x00, 0x34, 0x00 }); // collation
         byte[] name = Encoding.Unicode.GetBytes("SqlServer stand-in");
-        var w = new BinaryWriter(reply);
         w.Write((byte)0xAD);
         w.Write((ushort)(1 + 4 + 1 + name.Length + 4));
         w.Write(new byte[] { 0x01, 0x74, 0x00, 0x00, 0x04 });
-        w.Write((byte)(name.Length / 2));
-        w.Write(name);
+        WriteBVarchar(name);
         w.Write(new byte[] { 1, 0, 0, 0 });
         Done(0xFD, 0, 0);
     }
@@ -166,7 +164,6 @@ class Session
 
     void EnvChange(byte type, byte[] newValue, byte[] oldValue)
     {
-        var w = new BinaryWriter(reply);
         w.Write((byte)0xE3);
         w.Write((ushort)(3 + newValue.Length + oldValue.Length));
         w.Write(type);
@@ -238,7 +235,6 @@ class Session
             reader.GetValues(row);
             rows.Add(row);
         }
-        var w = new BinaryWriter(reply);
         var integer = new bool[reader.FieldCount];
         w.Write((byte)0x81);
         w.Write((ushort)reader.FieldCount);
@@ -248,7 +244,7 @@ class Session
             w.Write(0u);
             w.Write((ushort)0x0001);
             w.Write(integer[i] ? new byte[] { 0x26, 0x08 } : new byte[] { 0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34 });
-            WriteBVarchar(w, reader.GetName(i));
+            WriteBVarchar(Encoding.Unicode.GetBytes(reader.GetName(i)));
         }
         foreach (object[] row in rows)
         {
@@ -272,17 +268,16 @@ class Session
         Done(0xFD, 0x11, rows.Count); // more results follow
     }
 
-    static void WriteBVarchar(BinaryWriter w, string s)
+    void WriteBVarchar(byte[] text)
     {
-        w.Write((byte)s.Length);
-        w.Write(Encoding.Unicode.GetBytes(s));
+        w.Write((byte)(text.Length / 2));
+        w.Write(text);
     }
 
     void Error(string message)
     {
         byte[] text = Encoding.Unicode.GetBytes(message);
         byte[] server = Encoding.Unicode.GetBytes("stand-in");
-        var w = new BinaryWriter(reply);
         w.Write((byte)0xAA);
         w.Write((ushort)(4 + 1 + 1 + 2 + text.Length + 1 + server.Length + 1 + 4));
         w.Write(50000);
@@ -290,15 +285,13 @@ class Session
         w.Write((byte)16);
         w.Write((ushort)message.Length);
         w.Write(text);
-        w.Write((byte)(server.Length / 2));
-        w.Write(server);
+        WriteBVarchar(server);
         w.Write((byte)0);
         w.Write(1);
     }
 
     void Done(byte token, ushort status, long count)
     {
-        var w = new BinaryWriter(reply);
         w.Write(token);
         w.Write(status);
         w.Write((ushort)0);
@@ -308,6 +301,7 @@ class Session
     // Sends the reply in packets of type 0x04, the last with status 0x01.
     void Send()
     {
+        var reply = (MemoryStream)w.BaseStream;
         byte[] data = reply.ToArray();
         reply.SetLength(0);
         const int size = 4096 - 8;
