@@ -252,8 +252,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
             string tmpPath;
             int i;
 
-            progressBar_internal.Maximum = ds.Tables["MetaRecord"].Rows.Count;
-            progressBar_internal.Value = 0;
+            Invoke(new Action(() => { progressBar_internal.Maximum = ds.Tables["MetaRecord"].Rows.Count; progressBar_internal.Value = 0; }));
 
             if (ds.Tables["MetaRecord"].Rows.Count > 0)
             {   
@@ -271,7 +270,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
             {
                 UpdateStartPath = System.Windows.Forms.Application.StartupPath + @"\Update\";
 
-                progressBar_internal.Value = progressBar_internal.Value + 1;
+                Invoke(new Action(() => progressBar_internal.Value = progressBar_internal.Value + 1));
                
                 UpdateStartPath = UpdateStartPath + row["fPath"].ToString().Substring(0, row["fPath"].ToString().Length - 4) + Path.DirectorySeparatorChar;
 
@@ -407,7 +406,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
         catch (IOException ioEx) { logEx(ioEx.Message); }
 
         Process.Start(new ProcessStartInfo { FileName = AppStartPath, Arguments = ParametersWinUpServer });
-        this.Close();                
+        Invoke(new Action(Close));                
     }
 
     private void Form_updater_Load(object sender, EventArgs e)
