@@ -287,7 +287,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
                     {                                     
                        
                         fileText = string.Empty;
-                        StreamReader sr = new StreamReader(UpdateStartPath + fl.Name, Encoding.UTF8);
+                        StreamReader sr = new StreamReader(fl.FullName, Encoding.UTF8);
 
                         try
                         {

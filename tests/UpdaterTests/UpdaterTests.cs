@@ -54,6 +54,7 @@ public class UpdaterTests
             folder.Write("Update/pkg2/2.sql", "CREATE TABLE t2 (x INTEGER);\nINSERT INTO t2 VALUES (2);");
             folder.Write("Update/pkg2/pkg2-readme.txt", "readme of 2");
             folder.Write("Update/pkg2/pkg2-sub/lib.txt", "lib of 2");
+            folder.Write("Update/pkg2/pkg2-sub/2sub.sql", "CREATE TABLE t2sub (x INTEGER);");
             folder.Write("Update/pkg3/3.sql", "CREATE TABLE t3 (x INTEGER); INSERT INTO t3 VALUES (3);");
 
             Assert.Equal(0, folder.Run());
@@ -61,9 +62,11 @@ public class UpdaterTests
             Assert.Equal("t2,t3", db.Query("SELECT name FROM sqlite_master WHERE name LIKE 't_' ORDER BY name"));
             Assert.Equal("2", db.Query("SELECT x FROM t2"));
             Assert.Equal("3", db.Query("SELECT x FROM t3"));
+            Assert.Equal("t2sub", db.Query("SELECT name FROM sqlite_master WHERE name = 't2sub'"));
             Assert.Equal("1,2,3", db.Query("SELECT id_upd_script FROM sys_upd ORDER BY id"));
             Assert.Equal("readme of 2", File.ReadAllText(folder.In("pkg2-readme.txt")));
             Assert.Equal("lib of 2", File.ReadAllText(folder.In("pkg2-sub/lib.txt")));
+            Assert.False(File.Exists(folder.In("pkg2-sub/2sub.sql")));
             Assert.False(File.Exists("/pkg2-readme.txt") || Directory.Exists("/pkg2-sub"));
             AssertFinished(folder, backedUp: true);
         }
