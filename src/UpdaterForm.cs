@@ -171,7 +171,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
     {
         int id = 0;
 
-        SqlCommand cmd = new SqlCommand(@"select count(id) from sys_upd", CN);
+        SqlCommand cmd = new SqlCommand(@"select max(id_upd_script) from sys_upd", CN);
         cmd.CommandTimeout = 600;
 
         try

@@ -47,7 +47,7 @@ public class UpdaterTests
         using (var db = new SqlServerStandIn())
         using (var folder = new UpdaterFolder())
         {
-            db.Query("INSERT INTO sys_upd (id_upd_script) VALUES (1)");
+            db.Query("INSERT INTO sys_upd (id_upd_script) VALUES (1), (1)"); // the highest number counts, not the rows
             folder.Write("backup.sys", db.ConnectionString);
             folder.Write(MetaData, Records(1, 2, 3));
             folder.Write("Update/pkg1/1.sql", "CREATE TABLE t1 (x INTEGER);");
@@ -63,7 +63,7 @@ public class UpdaterTests
             Assert.Equal("2", db.Query("SELECT x FROM t2"));
             Assert.Equal("3", db.Query("SELECT x FROM t3"));
             Assert.Equal("t2sub", db.Query("SELECT name FROM sqlite_master WHERE name = 't2sub'"));
-            Assert.Equal("1,2,3", db.Query("SELECT id_upd_script FROM sys_upd ORDER BY id"));
+            Assert.Equal("1,1,2,3", db.Query("SELECT id_upd_script FROM sys_upd ORDER BY id"));
             Assert.Equal("readme of 2", File.ReadAllText(folder.In("pkg2-readme.txt")));
             Assert.Equal("lib of 2", File.ReadAllText(folder.In("pkg2-sub/lib.txt")));
             Assert.False(File.Exists(folder.In("pkg2-sub/2sub.sql")));
