@@ -312,6 +312,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
                             if (!ExecuteSQL(fileText.Trim()))
                             {
                                 SubmitChanges = false;
+                                imp_err = true;
                                 Thread.Sleep(100);
                             }
 

@@ -73,7 +73,7 @@ public class UpdaterTests
     }
 
     [Fact] // job 5
-    public void AFailingScriptIsRolledBackAndNotCounted()
+    public void AFailingScriptIsRolledBackAndStopsTheUpdate()
     {
         using (var db = new SqlServerStandIn())
         using (var folder = new UpdaterFolder())
@@ -81,12 +81,15 @@ public class UpdaterTests
             folder.Write("backup.sys", db.ConnectionString);
             folder.Write(MetaData, Records(1, 2));
             folder.Write("Update/pkg1/1.sql", "CREATE TABLE t1 (x INTEGER);\nINSERT INTO missing VALUES (1);");
+            folder.Write("Update/pkg1/pkg1-readme.txt", "readme of 1");
             folder.Write("Update/pkg2/2.sql", "CREATE TABLE t2 (x INTEGER);");
 
             Assert.Equal(0, folder.Run());
 
-            Assert.Equal("t2", db.Query("SELECT name FROM sqlite_master WHERE name LIKE 't_'"));
-            Assert.Equal("2", db.Query("SELECT id_upd_script FROM sys_upd"));
+            Assert.Equal("", db.Query("SELECT name FROM sqlite_master WHERE name LIKE 't_'"));
+            Assert.Equal("", db.Query("SELECT id_upd_script FROM sys_upd"));
+            Assert.False(File.Exists(folder.In("pkg1-readme.txt")));
+            AssertFinished(folder, backedUp: false);
         }
     }
 
