@@ -207,10 +207,10 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
     {
         bool imp_err = false;
         Thread.Sleep(1000);
-        Process[] pr1 = Process.GetProcesses();
+        Process[] processes = Process.GetProcesses();
         logEx("Searching for running processes...");
                  
-        foreach (Process proc in pr1)
+        foreach (Process proc in processes)
         {
             if (proc.ProcessName == WinUpServerName)
             {
@@ -459,14 +459,14 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
             }
             else
             {
-                string tmp2 = string.Empty;
+                string attachDbFilename = string.Empty;
 
                 for (int j = 0; j < DB_Username.Length; j++)
                 {
                     if (!((DB_Username[j] >= (char)1040 && DB_Username[j] <= (char)1071) || 
                         (DB_Username[j] >= (char)1072 && DB_Username[j] <= (char)1103)))
                     {
-                        tmp2 += DB_Username[j].ToString();
+                        attachDbFilename += DB_Username[j].ToString();
                     }
                 }
 
@@ -474,7 +474,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
 
                 strURL = @"Data Source=" + DB_Server +
                 @"; Connect Timeout=30; User ID=" + DB_Username +
-                @"; AttachDbFilename=" + tmp2 +
+                @"; AttachDbFilename=" + attachDbFilename +
                 @"; Integrated Security=False; Persist Security Info=False;Password=" + Decrypt(StringEncrypt);
             }                
         }
