@@ -249,7 +249,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
             FileInfo[] fi;
             int lupd = 0;
             string fileText = string.Empty;
-            string tmpPath;
+            string relativePath;
             int i;
 
             Invoke(new Action(() => { progressBar_internal.Maximum = ds.Tables["MetaRecord"].Rows.Count; progressBar_internal.Value = 0; }));
@@ -353,12 +353,12 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
                     //Тут  - файлы           
                     foreach (string newPath in Directory.GetFiles(UpdateStartPath, "*.*", SearchOption.AllDirectories))
                     {
-                        tmpPath = newPath.Substring(i);
-                        string newpath = Path.Combine(UpdateOldPath, tmpPath);
+                        relativePath = newPath.Substring(i);
+                        string destinationPath = Path.Combine(UpdateOldPath, relativePath);
 
-                        logEx(tmpPath);
+                        logEx(relativePath);
 
-                        File.Copy(newPath, newpath, true);
+                        File.Copy(newPath, destinationPath, true);
                     }
                 }
                 catch (IOException ioEx)
