@@ -47,7 +47,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
     // декодирование
     private string Decrypt(string encrString)
     {
-        byte[] result, encryptKeyBytes;
+        byte[] encryptKeyBytes;
         byte[] dataToDecrypt = Convert.FromBase64String(encrString);
 
         string strEncryptKey = StartEncrypt("ENCRYPT_KEY_PLACEHOLDER");
@@ -63,9 +63,7 @@ public partial class UpdaterForm : DevExpress.XtraEditors.XtraForm
         byte[] dataToDecryptBytes = TDESAlgorithm.CreateDecryptor().TransformFinalBlock(dataToDecrypt, 0, dataToDecrypt.Length);
         TDESAlgorithm.Clear();
 
-        result = dataToDecryptBytes;
-
-        return UTF32Encoding.UTF32.GetString(result);
+        return UTF32Encoding.UTF32.GetString(dataToDecryptBytes);
     }
     //открыть соединение
     private bool openSC()
