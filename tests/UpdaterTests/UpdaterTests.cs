@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
-// Each test runs the updater to its end and checks the jobs of shared/jobs.md that the run shows.
+// Each test runs the updater to its end and checks what the run shows.
 public class UpdaterTests
 {
     const string MetaData = "Update/_MetaData.xml";
@@ -22,7 +22,7 @@ public class UpdaterTests
         Assert.False(Directory.Exists(folder.In("Update")));
     }
 
-    [Fact] // jobs 1, 3, 8 and 9
+    [Fact]
     public void WithoutMetaDataClosesTheServerProcessAndStartsTheMainProgram()
     {
         using (var folder = new UpdaterFolder())
@@ -41,7 +41,7 @@ public class UpdaterTests
         }
     }
 
-    [Fact] // jobs 2, 4, 7 and 8
+    [Fact]
     public void RunsPendingScriptsOnceAndInstallsThePackagesFiles()
     {
         using (var db = new SqlServerStandIn())
@@ -72,7 +72,7 @@ public class UpdaterTests
         }
     }
 
-    [Fact] // job 5
+    [Fact]
     public void AFailingScriptIsRolledBackAndStopsTheUpdate()
     {
         using (var db = new SqlServerStandIn())
@@ -93,7 +93,7 @@ public class UpdaterTests
         }
     }
 
-    [Fact] // job 6
+    [Fact]
     public void WithoutTheDatabaseNothingIsCopied()
     {
         using (var folder = new UpdaterFolder())
